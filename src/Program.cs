@@ -1,0 +1,31 @@
+using Gardetra.WebhookService.Authentication;
+using Gardetra.WebhookService.Configuration;
+using Gardetra.WebhookService.Debounce;
+
+var builder = WebApplication.CreateBuilder(args);
+
+WebhookServiceConfiguration configuration;
+try
+{
+    configuration = WebhookConfigurationLoader.Load(builder.Configuration["ConfigurationPath"] ?? string.Empty);
+}
+catch (WebhookConfigurationException exception)
+{
+    Console.Error.WriteLine(exception.Message);
+    return 1;
+}
+
+builder.WebHost.ConfigureKestrel(options => options.ListenAnyIP(configuration.Port));
+
+builder.Services.AddSingleton(configuration);
+builder.Services.AddSingleton<IAuthenticator, ApiKeyAuthenticator>();
+builder.Services.AddSingleton<IDebounceTriggerDispatcher, DebounceTriggerDispatcher>();
+
+var app = builder.Build();
+app.Run();
+return 0;
+
+/// <summary>
+/// Public so that tests can host the service.
+/// </summary>
+public partial class Program;
