@@ -1,6 +1,7 @@
 using Gardetra.WebhookService.Authentication;
 using Gardetra.WebhookService.Configuration;
 using Gardetra.WebhookService.Debounce;
+using Gardetra.WebhookService.Triggers;
 
 var builder = WebApplication.CreateBuilder(args);
 
@@ -19,6 +20,7 @@ builder.WebHost.ConfigureKestrel(options => options.ListenAnyIP(configuration.Po
 
 builder.Services.AddSingleton(configuration);
 builder.Services.AddSingleton<IAuthenticator, ApiKeyAuthenticator>();
+builder.Services.AddSingleton<ITriggerFileWriter, TriggerFileWriter>();
 builder.Services.AddSingleton<IDebounceTriggerDispatcher, DebounceTriggerDispatcher>();
 
 var app = builder.Build();
