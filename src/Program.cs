@@ -2,6 +2,8 @@ using Gardetra.WebhookService.Authentication;
 using Gardetra.WebhookService.Configuration;
 using Gardetra.WebhookService.Debounce;
 using Gardetra.WebhookService.Triggers;
+using Gardetra.WebhookService.Validation;
+using Gardetra.WebhookService.Webhooks;
 
 var builder = WebApplication.CreateBuilder(args);
 
@@ -22,8 +24,10 @@ builder.Services.AddSingleton(configuration);
 builder.Services.AddSingleton<IAuthenticator, ApiKeyAuthenticator>();
 builder.Services.AddSingleton<ITriggerFileWriter, TriggerFileWriter>();
 builder.Services.AddSingleton<IDebounceTriggerDispatcher, DebounceTriggerDispatcher>();
+builder.Services.AddSingleton<IPayloadSecurityValidator, PayloadSecurityValidator>();
 
 var app = builder.Build();
+app.MapWebhookEndpoint();
 app.Run();
 return 0;
 
