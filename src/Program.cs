@@ -25,6 +25,7 @@ builder.Services.AddSingleton<IAuthenticator, ApiKeyAuthenticator>();
 builder.Services.AddSingleton<ITriggerFileWriter, TriggerFileWriter>();
 builder.Services.AddSingleton<IDebounceTriggerDispatcher, DebounceTriggerDispatcher>();
 builder.Services.AddSingleton<IPayloadSecurityValidator, PayloadSecurityValidator>();
+builder.Services.AddHostedService<DebounceFlushService>();
 
 var app = builder.Build();
 app.MapWebhookEndpoint();

@@ -56,6 +56,18 @@ public sealed class WebhookEndpointTests : IDisposable
         Assert.Equal(2, (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("eventCount").GetInt32());
     }
 
+    [Fact]
+    public async Task Debounce_WritesPendingTriggerWhenHostStops()
+    {
+        Assert.Equal(HttpStatusCode.Accepted, (await PostAsync("acme", "later", "{}")).StatusCode);
+        Assert.False(Directory.Exists(Path.Combine(_directory, "later")));
+
+        _factory.Dispose();
+
+        var file = Assert.Single(Directory.GetFiles(Path.Combine(_directory, "later")));
+        Assert.Equal(1, JsonDocument.Parse(File.ReadAllText(file)).RootElement.GetProperty("EventCount").GetInt32());
+    }
+
     [Theory]
     [InlineData("acme", "now", "", "{}", HttpStatusCode.Unauthorized)]
     [InlineData("acme", "now", "wrong", "{}", HttpStatusCode.Unauthorized)]
