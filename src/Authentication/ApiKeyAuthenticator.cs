@@ -3,7 +3,6 @@ using System.Text;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Primitives;
 using Gardetra.WebhookService.Configuration;
-using Gardetra.WebhookService.Authentication;
 
 namespace Gardetra.WebhookService.Authentication;
 

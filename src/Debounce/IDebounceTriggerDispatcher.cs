@@ -1,5 +1,3 @@
-using Gardetra.WebhookService.Configuration;
-
 namespace Gardetra.WebhookService.Debounce;
 
 public interface IDebounceTriggerDispatcher
