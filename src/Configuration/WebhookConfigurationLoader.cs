@@ -225,14 +225,14 @@ public static class WebhookConfigurationLoader
             ':',
             StringComparison.Ordinal);
 
-        var containsControlCharacter = value.Any(character =>
+        var containsSeparatorOrControlCharacter = value.Any(character =>
             character == '/' ||
             character == '\\' ||
             char.IsControl(character));
 
         if (containsParentDirectory
             || containsDriveSeparator
-            || containsControlCharacter)
+            || containsSeparatorOrControlCharacter)
         {
             throw new WebhookConfigurationException(
                 $"Event '{eventName}' for tenant '{tenantName}' has invalid TriggerFileNameTemplate. Path separators, drive names, '..', and control characters are not allowed.");
