@@ -31,8 +31,3 @@ var app = builder.Build();
 app.MapWebhookEndpoint();
 app.Run();
 return 0;
-
-/// <summary>
-/// Public so that tests can host the service.
-/// </summary>
-public partial class Program;
